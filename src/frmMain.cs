@@ -219,7 +219,7 @@ namespace GLightRunner
 		/// The directory of the calling assembly's CodeBase; the settings and marker files are
 		/// looked up there.
 		/// </summary>
-		private static string StartupPath { get { return System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetCallingAssembly().GetName().CodeBase); } }
+		internal static string StartupPath { get { return System.IO.Path.GetDirectoryName(new Uri(System.Reflection.Assembly.GetCallingAssembly().GetName().CodeBase).LocalPath); } }
 
 		internal class Util
 		{
@@ -970,6 +970,7 @@ namespace GLightRunner
 		private void frmMain_Closing(object sender, System.ComponentModel.CancelEventArgs e)
 		{
 			tmrLastVal.Enabled = false;
+			this.Closing -= new System.ComponentModel.CancelEventHandler(this.frmMain_Closing);
 			Application.Exit();
 		}
 
@@ -999,6 +1000,7 @@ namespace GLightRunner
 				try
 				{
 					System.IO.File.Delete(StartupPath + "\\close");
+					Close();
 				}
 				catch { }
 			}
