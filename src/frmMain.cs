@@ -76,6 +76,9 @@ namespace GLightRunner
 		public static extern int SetSystemPowerState(string psState, int StateFlags, int Options);
 
 		static IntPtr PowerHandle = IntPtr.Zero;
+		// Held by the brightness pass and the option loading, which run on the UI thread and, after a
+		// power-on notification, on the queue thread.
+		static object PassLock = new object();
 		#region Power Management
 
 		public delegate void PowerChangeDelegate(PowerMode newMode);
@@ -470,7 +473,8 @@ namespace GLightRunner
 			MessageLoopThread = new System.Threading.Thread(new ThreadStart(ThreadMsgQueueLoop));
 			MessageLoopThread.Start();
 
-			LoadOptions();
+			lock (PassLock)
+				LoadOptions();
 			DebugWrite.WriteString("Start");
 			myHandle = this.Handle;
 		}
@@ -481,12 +485,15 @@ namespace GLightRunner
 			{
 				// Forgetting the current level makes the next pass re-read it from the device,
 				// because it may have changed while the screen was off. The pass runs immediately
-				// instead of waiting for the next tick.
+				// instead of waiting for the next tick, once a pass on the UI thread has finished.
 				case PowerMode.PowerOn:
 				case PowerMode.PowerButtonOn:
-					IsIdle = false;
-					CurrentValue = -1;
-					LSensor_BrightnessChanged();
+					lock (PassLock)
+					{
+						IsIdle = false;
+						CurrentValue = -1;
+						LSensor_BrightnessChanged();
+					}
 					break;
 				// Every idle, off or suspend state pauses sensor readings until a power-on
 				// notification arrives.
@@ -792,9 +799,9 @@ namespace GLightRunner
 		}
 
 		/// <summary>
-		/// A Values entry first blanks all eleven Between slots and then fills them in order. More
-		/// than eleven entries will not fit the fixed array. Empty entries in ExceptionNames and
-		/// ExceptionLevels stay null, and the brightness pass skips null names.
+		/// A Values entry first marks all eleven Between slots unused ("-1,-1") and then fills them
+		/// in order. More than eleven entries will not fit the fixed array. Empty entries in
+		/// ExceptionNames and ExceptionLevels stay null, and the brightness pass skips null names.
 		/// </summary>
 		private static void LoadOptions()
 		{
@@ -804,50 +811,56 @@ namespace GLightRunner
 				// A null resolver stops the reader from fetching external DTDs or entities
 				// referenced by the settings file.
 				xrdr.XmlResolver = null;
-				while (xrdr.Read())
+				try
 				{
-					if (xrdr.Name == "Values")
+					while (xrdr.Read())
 					{
-						string valu = xrdr.ReadString();
-						string[] split = valu.Split(new char[] { '|' });
-						for (int s = 0; s < Between.Length; s++)
-							Between[s] = "";
-						for (int i = 0; i < split.Length; i++)
+						if (xrdr.Name == "Values")
 						{
-							if (split[i] != null && split[i].Length > 0)
-								Between[i] = split[i];
+							string valu = xrdr.ReadString();
+							string[] split = valu.Split(new char[] { '|' });
+							for (int s = 0; s < Between.Length; s++)
+								Between[s] = "-1,-1";
+							for (int i = 0; i < split.Length; i++)
+							{
+								if (split[i] != null && split[i].Length > 0)
+									Between[i] = split[i];
+							}
 						}
-					}
-					if (xrdr.Name == "Debug")
-						DebugWrite.Debug = Convert.ToBoolean(xrdr.ReadString());
-					if (xrdr.Name == "UpdateInterval")
-						UpdateInterval = Convert.ToInt32(xrdr.ReadString());
-					if (xrdr.Name == "Enabled")
-						isEnabled = Convert.ToBoolean(xrdr.ReadString());
-					if (xrdr.Name == "ExceptionNames")
-					{
-						string valu = xrdr.ReadString();
-						string[] split = valu.Split(new char[] { '|' });
-						ExceptionNames = new string[split.Length];
-						for (int i = 0; i < split.Length; i++)
+						if (xrdr.Name == "Debug")
+							DebugWrite.Debug = Convert.ToBoolean(xrdr.ReadString());
+						if (xrdr.Name == "UpdateInterval")
+							UpdateInterval = Convert.ToInt32(xrdr.ReadString());
+						if (xrdr.Name == "Enabled")
+							isEnabled = Convert.ToBoolean(xrdr.ReadString());
+						if (xrdr.Name == "ExceptionNames")
 						{
-							if (split[i] != null && split[i].Length > 0)
-								ExceptionNames[i] = split[i];
+							string valu = xrdr.ReadString();
+							string[] split = valu.Split(new char[] { '|' });
+							ExceptionNames = new string[split.Length];
+							for (int i = 0; i < split.Length; i++)
+							{
+								if (split[i] != null && split[i].Length > 0)
+									ExceptionNames[i] = split[i];
+							}
 						}
-					}
-					if (xrdr.Name == "ExceptionLevels")
-					{
-						string valu = xrdr.ReadString();
-						string[] split = valu.Split(new char[] { '|' });
-						ExceptionLevels = new string[split.Length];
-						for (int i = 0; i < split.Length; i++)
+						if (xrdr.Name == "ExceptionLevels")
 						{
-							if (split[i] != null && split[i].Length > 0)
-								ExceptionLevels[i] = split[i];
+							string valu = xrdr.ReadString();
+							string[] split = valu.Split(new char[] { '|' });
+							ExceptionLevels = new string[split.Length];
+							for (int i = 0; i < split.Length; i++)
+							{
+								if (split[i] != null && split[i].Length > 0)
+									ExceptionLevels[i] = split[i];
+							}
 						}
 					}
 				}
-				xrdr.Close();
+				finally
+				{
+					xrdr.Close();
+				}
 			}
 			try
 			{
@@ -994,7 +1007,8 @@ namespace GLightRunner
 			tmrUpdate.Interval = UpdateInterval;
 			frmMain.ShowWindow(myHandle, frmMain.SW_HIDE);
 			if (isEnabled == true)
-				LSensor_BrightnessChanged();
+				lock (PassLock)
+					LSensor_BrightnessChanged();
 			if(System.IO.File.Exists(StartupPath + "\\close"))
 			{
 				try
@@ -1011,7 +1025,8 @@ namespace GLightRunner
 				try
 				{
 					System.IO.File.Delete(StartupPath + "\\reload");
-					LoadOptions();
+					lock (PassLock)
+						LoadOptions();
 				}
 				catch { }
 			}
@@ -1043,6 +1058,7 @@ namespace GLightRunner
 				base.Dispose( disposing );
 			StopPowerNotifications(mPowerNotificationHandle);
 			loopUntil = false;
+			CloseMsgQueue(mMsgQueueHandle);
 		}
 
 		/// <summary>

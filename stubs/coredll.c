@@ -28,6 +28,11 @@ int StopPowerNotifications(void *handle)
 	return 1;
 }
 
+int CloseMsgQueue(void *msgQueue)
+{
+	return 1;
+}
+
 /* Waits up to wait ms for a pending power notification, looking every 10 ms. */
 unsigned int WaitForSingleObject(void *handle, int wait)
 {

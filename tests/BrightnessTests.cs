@@ -38,6 +38,25 @@ namespace GLightRunner.Tests
 		}
 
 		[Fact]
+		public void LevelsMissingFromAShortTableAreNeverPicked()
+		{
+			using (Phone phone = new Phone())
+			{
+				Phone.Load(Phone.Settings(values: "-1,-1|0,1|2,20"));
+				phone.Set("battery_level", 5);
+				// 363 lumens is in no listed range, so the level stays.
+				phone.Set("light", 100);
+				Phone.Call("LSensor_BrightnessChanged");
+				Assert.Equal(5, Phone.Field("CurrentValue"));
+				Assert.False(phone.Has("power_level"));
+
+				phone.Set("light", 2);
+				Phone.Call("LSensor_BrightnessChanged");
+				Assert.Equal(2, phone.Get("battery_level"));
+			}
+		}
+
+		[Fact]
 		public void OnExternalPowerTheUnknownLevelIsReadFromThePowerSetting()
 		{
 			using (Phone phone = new Phone())

@@ -16,7 +16,7 @@ namespace GLightRunner.Tests
 		{
 			Phone.Load(Phone.Settings(values: "-1,-1|0,50|51,1000", debug: true, interval: 500, enabled: false, names: "nav.exe||Maps", levels: "7||a"));
 			string[] Between = (string[])Phone.Field("Between");
-			Assert.Equal(new string[] { "-1,-1", "0,50", "51,1000", "", "", "", "", "", "", "", "" }, Between);
+			Assert.Equal(new string[] { "-1,-1", "0,50", "51,1000", "-1,-1", "-1,-1", "-1,-1", "-1,-1", "-1,-1", "-1,-1", "-1,-1", "-1,-1" }, Between);
 			Assert.True(DebugWrite.Debug);
 			Assert.Equal(500, Phone.Field("UpdateInterval"));
 			Assert.Equal(false, Phone.Field("isEnabled"));
