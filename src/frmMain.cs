@@ -233,8 +233,7 @@ namespace GLightRunner
 
 			internal static void SetUInt(byte[] aData, int Offset, int Value)
 			{
-				byte[] Values;
-				Values = BitConverter.GetBytes(Value);
+				byte[] Values = BitConverter.GetBytes(Value);
 				Buffer.BlockCopy(Values, 0, aData, Offset, Values.Length);
 			}
 
@@ -243,8 +242,7 @@ namespace GLightRunner
 			/// </summary>
 			internal static string GetString(byte[] aData, int Offset, int Length)
 			{
-				string vString = System.Text.Encoding.Unicode.GetString(aData, Offset, Length);
-				return vString;
+				return System.Text.Encoding.Unicode.GetString(aData, Offset, Length);
 			}
 
 		}
@@ -557,8 +555,7 @@ namespace GLightRunner
 			string procName = "";
 			// Create a snapshot of processes
 			
-			IntPtr hSnapshot = IntPtr.Zero;
-			hSnapshot = CreateToolhelp32Snapshot(SnapshotFlags.TH32CS_SNAPPROCESS | SnapshotFlags.TH32CS_SNAPNOHEAPS, 0);
+			IntPtr hSnapshot = CreateToolhelp32Snapshot(SnapshotFlags.TH32CS_SNAPPROCESS | SnapshotFlags.TH32CS_SNAPNOHEAPS, 0);
 			IntPtr processHandle = IntPtr.Zero;
 
 			PROCESSENTRY32 processEntry = new PROCESSENTRY32();
@@ -566,7 +563,6 @@ namespace GLightRunner
 			// The buffer starts with only dwSize filled in, which Process32First requires. A
 			// return of 1 means another entry was copied into the buffer.
 			byte[] buffer = processEntry.ToByteArray();
-			pe32 = new PROCESSENTRY32(buffer);
 			string sList = "";
 			int result = Process32First(hSnapshot, buffer);
 			while (result == 1)
@@ -600,7 +596,7 @@ namespace GLightRunner
 			if(IsIdle)
 				return;
 			
-			Sensors.HTCLightSensor light = new global::GLightRunner.Sensors.HTCLightSensor();
+			Sensors.HTCLightSensor light = new Sensors.HTCLightSensor();
 			double lumens = 0;
 			// Six readings are averaged to smooth out single noisy samples from the sensor.
 			for (int i = 1; i <= 6; i++)
@@ -610,7 +606,6 @@ namespace GLightRunner
 			lumens /= 6;
 			
 			light.Dispose();
-			light=null;
 			
 			DebugString = DateTime.Now.ToLongTimeString()+"\r\n";
 			DebugString += lumens.ToString("0.00")+"\r\n";
@@ -620,9 +615,9 @@ namespace GLightRunner
 			if (CurrentValue == -1)
 			{
 				if (IsACDC() == true)
-					frmMain.HTCUtilGetOnPowerBrightnessLevel(ref CurrentValue);
+					HTCUtilGetOnPowerBrightnessLevel(ref CurrentValue);
 				else
-					frmMain.HTCUtilGetOnBatteryBrightnessLevel(ref CurrentValue);
+					HTCUtilGetOnBatteryBrightnessLevel(ref CurrentValue);
 			}
 			int NewValue = CurrentValue;
 			// The level indexes Between, so it is clamped to the last entry before any lookup.
@@ -632,9 +627,9 @@ namespace GLightRunner
 			// The device limits are read only once, while they still hold -1, and are then cached
 			// for the life of the process.
 			if (MaxBright == -1)
-				frmMain.HTCUtilGetBacklightMaxBrightness(ref MaxBright);
+				HTCUtilGetBacklightMaxBrightness(ref MaxBright);
 			if (MinBright == -1)
-				frmMain.HTCUtilGetBacklightMinBrightness(ref MinBright);
+				HTCUtilGetBacklightMinBrightness(ref MinBright);
 			if (NewValue < MinBright)
 				NewValue = MinBright;
 			if (NewValue > MaxBright)
@@ -734,10 +729,8 @@ namespace GLightRunner
 							}
 							continue;
 						}
-						IntPtr myID = IntPtr.Zero;
-						myID = frmMain.FindWindow(IntPtr.Zero, ExceptionNames[i]);
-						IntPtr fgID = IntPtr.Zero;
-						fgID = frmMain.GetForegroundWindow();
+						IntPtr myID = FindWindow(IntPtr.Zero, ExceptionNames[i]);
+						IntPtr fgID = GetForegroundWindow();
 						if (myID != IntPtr.Zero && fgID == myID)
 						{
 							string Value = ExceptionLevels[i];
@@ -1005,7 +998,7 @@ namespace GLightRunner
 		private void tmrUpdate_Tick(object sender, System.EventArgs e)
 		{
 			tmrUpdate.Interval = UpdateInterval;
-			frmMain.ShowWindow(myHandle, frmMain.SW_HIDE);
+			ShowWindow(myHandle, SW_HIDE);
 			if (isEnabled == true)
 				lock (PassLock)
 					LSensor_BrightnessChanged();
