@@ -763,7 +763,7 @@ namespace GLightRunner
 			// the idle timer is reset on every pass. The requirement is taken only once and is
 			// released on the first pass without such an exception.
 			if (isException && PowerHandle.Equals(IntPtr.Zero))
-				PowerHandle = SetPowerRequirement("BKL1:", CEDevicePowerState.D0, 1, IntPtr.Zero, 0);
+				PowerHandle = SetPowerRequirement("BKL1:", CEDevicePowerState.D0, POWER_NAME, IntPtr.Zero, 0);
 			if (isException)
 				SystemIdleTimerReset();
 			if (isException == false && PowerHandle.Equals(IntPtr.Zero) == false)
